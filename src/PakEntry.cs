@@ -16,6 +16,11 @@ namespace EasyPak
 			get { return _FileName; }
 		}
 
+		/// <summary>
+		/// The content file's path as given to AddFile; Write reads the data from it.
+		/// </summary>
+		private string _sourcePath;
+
 		private long _offset;
 		/// <summary>
 		/// Reading offset within parent stream.
@@ -88,11 +93,13 @@ namespace EasyPak
 		/// Creates a new PakEntry
 		/// </summary>
 		/// <param name="filename">The desired file name. Typically a relative path.</param>
+		/// <param name="sourcePath">Path of the content file to read the data from.</param>
 		/// <returns></returns>
-		internal static PakEntry Create(string filename)
+		internal static PakEntry Create(string filename, string sourcePath)
 		{
 			PakEntry pe = new PakEntry();
 			pe._FileName = filename;
+			pe._sourcePath = sourcePath;
 			return pe;
 		}
 		#endregion
@@ -249,7 +256,7 @@ namespace EasyPak
 			byte[] buffer = new byte[4096];
 
 			int count;
-			Stream from = File.Open(_FileName, FileMode.Open);
+			Stream from = File.Open(_sourcePath, FileMode.Open);
 			// The size must be known before the header is written, since the header comes ahead of
 			// the data.
 			_size = from.Length;

@@ -76,9 +76,9 @@ namespace EasyPak
 				throw new Exception(String.Format("The specified content file ({0}) does not exist!", fileName));
 
 			// Keys are lower-cased with '\' separators so lookups ignore case and separator style.
-			// The same normalised path is the name stored in the header, and Save reopens the file
-			// from it.
-			PakEntry pe = PakEntry.Create(fileName.ToLower().Replace('/', '\\'));
+			// The same normalised path is the name stored in the header; Save reads the data from
+			// the path as given.
+			PakEntry pe = PakEntry.Create(fileName.ToLower().Replace('/', '\\'), fileName);
 			if (WantVerbose)
 				Console.WriteLine("adding {0}...", fileName);
 			// Dictionary.Add throws if the same normalised path is added twice.
