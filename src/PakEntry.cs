@@ -256,7 +256,7 @@ namespace EasyPak
 			byte[] buffer = new byte[4096];
 
 			int count;
-			Stream from = File.Open(_sourcePath, FileMode.Open);
+			using Stream from = File.OpenRead(_sourcePath);
 			// The size must be known before the header is written, since the header comes ahead of
 			// the data.
 			_size = from.Length;

@@ -93,7 +93,7 @@ namespace EasyPak
 		{
 			// Entries are written back to back as header then data, with no index or count.
 			// Reading simply continues until a header can no longer be read whole.
-			Stream fs = File.OpenWrite(_pakFileName);
+			using Stream fs = File.OpenWrite(_pakFileName);
 			foreach (PakEntry pe in _entries.Values)
 				pe.Write(fs);
 			fs.Flush();

@@ -97,8 +97,17 @@ namespace EasyPak.Tests
 			Assert.Contains("does not exist", Assert.Throws<Exception>(() => pak.AddFile("missing.txt")).Message);
 			pak.AddFile("a.txt");
 			Assert.Throws<ArgumentException>(() => pak.AddFile("a.txt", true));
-			pak.Save();
+			// A content file that another reader holds open is only read, so it still packs.
+			using (File.OpenRead("a.txt"))
+				pak.Save();
 			Assert.Contains("already exists", Assert.Throws<Exception>(() => new PakFile("test.pak")).Message);
+
+			// A content file removed before Save fails it, and the half-written pak is closed again.
+			PakFile broken = new PakFile("broken.pak");
+			broken.AddFile(WriteFile("b.txt", new byte[] { 2 }));
+			File.Delete("b.txt");
+			Assert.Throws<FileNotFoundException>(() => broken.Save());
+			File.Open("broken.pak", FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
 		}
 
 		[Fact]
