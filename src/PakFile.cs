@@ -156,8 +156,6 @@ namespace EasyPak
 			s = new MemoryStream(_allFilesData, false);
 
 			PakEntry pe;
-			int n = 0;
-			List<PakEntry> ListPakEntry = new List<PakEntry>();
 			while ((pe = PakEntry.Read(s, _allFilesData, _debug)) != null)
 			{
 				if (_debug)
@@ -166,8 +164,6 @@ namespace EasyPak
 				// Uses the same normalisation as AddFile and the indexer, so names written with
 				// either separator or any case still match.
 				_entries.Add(pe.FileName.ToLower().Replace('/', '\\'), pe);
-				ListPakEntry.Add(pe);
-				n++;
 			}
 
 			s.Close();
