@@ -151,11 +151,10 @@ namespace EasyPak
 
 			int pos = 0;
 
-			int count = (int)_size;
 			// Only the low 32 bits of the size are written, so files must be under 4 GB.
 			// ReadHeader builds the value from four bytes times powers of 256 in int arithmetic,
 			// which overflows negative from 2 GB.
-			uint c = (uint)count;
+			uint c = (uint)_size;
 			bytes[pos++] = (byte)(c & 0x000000ff);
 			bytes[pos++] = (byte)((c & 0x0000ff00) >> 8);
 			bytes[pos++] = (byte)((c & 0x00ff0000) >> 16);
