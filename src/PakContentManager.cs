@@ -119,13 +119,13 @@ namespace EasyPak
 				string[] sDirs = filename.Split('\\');
 				// Rebuilds the directory part with '/' and a trailing '/'. For example
 				// "backdrops\samples\a" gives "backdrops/samples/". A top-level name gives "".
-				string sFilename = "";
+				string sDirectory = "";
 				for (int x = 0; x < sDirs.Length - 1; x++)
-					sFilename += sDirs[x] + "/";
+					sDirectory += sDirs[x] + "/";
 
 				// Exact, case-sensitive match: the directory must be lower-case with a trailing
 				// '/'. Files in subfolders of it are not included.
-				if (sFilename == directory)
+				if (sDirectory == directory)
 					files.Add(filename);
 			}
 
